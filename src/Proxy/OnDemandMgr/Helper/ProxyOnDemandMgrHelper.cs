@@ -16,12 +16,21 @@ using System.Threading.Tasks;
 
 namespace Proxy.OnDemandMgr.Helper
 {
+    /// <summary>
+    /// The fixed GUID is the COM interface identity; changing it or reordering members breaks
+    /// existing COM clients bound to this vtable.
+    /// </summary>
+    [Guid("F63235BC-2910-11E2-A0AC-005056C00008")]
+    [ComVisible(true)]
     public interface IProxyOnDemandMgrHelper
     {
         bool RecycleApplicationPoolByPath(string appDomainAppId, string appDomainAppPath);
         bool EnsureApplicationPoolStarted(string appPoolName);
         bool RecycleApplicationPool(string appPoolName);
         Task<int> TouchURLAsync(string appURL);
+        /// <summary>
+        /// Returns an int status rather than bool, unlike the other members.
+        /// </summary>
         int TouchURL(string appURL);
         bool CreateSigningCertificate(string certName, string userName);
         bool RestartWindowsService(string serviceName);
@@ -215,7 +224,7 @@ namespace Proxy.OnDemandMgr.Helper
                     return Internal_DoRecycle("RecycleApplicationPoolByPath", appPool);
                 }
             }
-            logger_.WriteInfo("RecycleApplicationPool: did not find pool = {0}", poolName);
+            logger_.WriteInfo("RecycleApplicationPoolByPath: did not find pool = {0}", poolName);
             return false;
         }
 
@@ -245,7 +254,7 @@ namespace Proxy.OnDemandMgr.Helper
             {
                 if (appPool.Name == appPoolName)
                 {
-                    return Internal_DoRecycle("RecycleApplicationPoolByPath", appPool);
+                    return Internal_DoRecycle("RecycleApplicationPool", appPool);
                 }
             }
             logger_.WriteInfo("RecycleApplicationPool: did not find pool = {0}", appPoolName);
