@@ -23,7 +23,7 @@ namespace Microsoft.Web.Administration
     /// <summary>
     /// With APPHOST_CONFIG unset or its file missing, there are no sites and no pools.
     /// </summary>
-    public class ServerManager
+    public class ServerManager : IDisposable
     {
         readonly string path_ = Environment.GetEnvironmentVariable("APPHOST_CONFIG");
         readonly XDocument config_;
@@ -38,6 +38,10 @@ namespace Microsoft.Web.Administration
 
         public List<Site> Sites { get; }
         public List<ApplicationPool> ApplicationPools { get; }
+
+        public void Dispose()
+        {
+        }
 
         internal void Save()
         {

@@ -13,7 +13,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : IDisposable
     {
         ServiceControllerStatus? status_;
 
@@ -61,6 +61,10 @@ namespace System.ServiceProcess
                 throw new InvalidOperationException("Service " + ServiceName + " is already running.");
             }
             Write(ServiceControllerStatus.Running);
+        }
+
+        public void Dispose()
+        {
         }
 
         void Write(ServiceControllerStatus status)

@@ -193,7 +193,7 @@ namespace Proxy.OnDemandMgr.Helper
         public bool RecycleApplicationPoolByPath(string appDomainAppId, string appDomainAppPath)
         {
             logger_.WriteInfo("RecycleApplicationPoolByPath: appDomainAppId='{0}', appDomainAppPath='{1}'", appDomainAppId, appDomainAppPath);
-            var serverManager = new ServerManager();
+            using var serverManager = new ServerManager();
             var poolName = string.Empty;
             foreach (Site site in serverManager.Sites)
             {
@@ -201,7 +201,7 @@ namespace Proxy.OnDemandMgr.Helper
                 {
                     foreach (VirtualDirectory virtualDirectory in application.VirtualDirectories)
                     {
-                        if (appDomainAppPath.StartsWith(virtualDirectory.PhysicalPath, StringComparison.CurrentCultureIgnoreCase))
+                        if (poolName == string.Empty && appDomainAppPath.StartsWith(virtualDirectory.PhysicalPath, StringComparison.CurrentCultureIgnoreCase))
                         {
                             poolName = application.ApplicationPoolName;
                             break;
@@ -233,7 +233,7 @@ namespace Proxy.OnDemandMgr.Helper
         /// </summary>
         public bool EnsureApplicationPoolStarted(string appPoolName)
         {
-            var serverManager = new ServerManager();
+            using var serverManager = new ServerManager();
             foreach (ApplicationPool appPool in serverManager.ApplicationPools)
             {
                 if (appPool.Name == appPoolName)
@@ -249,7 +249,7 @@ namespace Proxy.OnDemandMgr.Helper
         /// </summary>
         public bool RecycleApplicationPool(string appPoolName)
         {
-            var serverManager = new ServerManager();
+            using var serverManager = new ServerManager();
             foreach (ApplicationPool appPool in serverManager.ApplicationPools)
             {
                 if (appPool.Name == appPoolName)
@@ -374,6 +374,7 @@ namespace Proxy.OnDemandMgr.Helper
             {
                 logger_.WriteError("BackgroundProcess/ExecuteChangesPage: trying to stop '{0}' threw execption:", serviceName);
                 logger_.WriteException(ex);
+                sc?.Dispose();
             }
 
             if (serviceStopped)
@@ -388,6 +389,10 @@ namespace Proxy.OnDemandMgr.Helper
                 {
                     logger_.WriteError("BackgroundProcess/ExecuteChangesPage: trying to start '{0}' threw execption:", serviceName);
                     logger_.WriteException(ex);
+                }
+                finally
+                {
+                    sc.Dispose();
                 }
             }
             return false;
@@ -453,7 +458,10 @@ namespace Proxy.OnDemandMgr.Helper
                 certInfo.CommonName, certInfo.Thumbprint, certInfo.ExpirationDate.ToString());
             // Case-sensitive match on the service name. Without the service, the thumbprint is
             // still returned but no key access is granted.
-            var match = ServiceController.GetServices().Where(sc => sc.ServiceName.Equals(serviceName)).FirstOrDefault();
+            var services = ServiceController.GetServices();
+            var match = services.Where(sc => sc.ServiceName.Equals(serviceName)).FirstOrDefault();
+            foreach (var service in services)
+                service.Dispose();
             if (match == null)
             {
                 logger_.WriteInfo("GetSSLCertificateForGatewayService: unable to find service entry for '{0}'", serviceName);
@@ -492,7 +500,8 @@ namespace Proxy.OnDemandMgr.Helper
         {
             // now determine how the http site is bound (for IP, hostheader, and SSL cert)
             WebSiteModel webSiteInfo = null;
-            var webSite = new ServerManager().Sites.Where(p => p.Name.Equals(_webSiteName)).FirstOrDefault();
+            using var serverManager = new ServerManager();
+            var webSite = serverManager.Sites.Where(p => p.Name.Equals(_webSiteName)).FirstOrDefault();
             if (webSite != null)
             {
                 webSiteInfo = new WebSiteModel();
