@@ -475,7 +475,7 @@ namespace Proxy.OnDemandMgr.Helper
             {
                 foreach (var mo in search.Get())
                 {
-                    processOwner = ((ManagementObject)mo)["StartName"].ToString();
+                    processOwner = mo["StartName"].ToString();
                     break;
                 }
             }
