@@ -267,7 +267,6 @@ namespace Proxy.OnDemandMgr.Helper
         /// </summary>
         public async Task<int> TouchURLAsync(string appURL)
         {
-            int result = -1;
             // Re-applied before every request because the setting is process-wide and other code
             // may have changed it.
             TLSEnvironment.ConfigureTLSSecureProtocol();
@@ -277,9 +276,8 @@ namespace Proxy.OnDemandMgr.Helper
                 client.DefaultRequestHeaders.Add("User-Agent", "Chrome/142 (Windows NT) HttpClient/OnDemandMgr");
                 using (var response = await client.GetAsync(appURL))
                 {
-                    result = (int)response.StatusCode;
+                    return (int)response.StatusCode;
                 }
-                return result;
             }
         }
 
@@ -530,9 +528,8 @@ namespace Proxy.OnDemandMgr.Helper
                     tempSiteApp.EnabledProtocols = siteApp.EnabledProtocols;
                     webSiteInfo.SiteApplicationPIM = tempSiteApp;
                 }
-                var bindings = webSite.Bindings;
                 List<WebSiteBindingModel> bindingInfo = new List<WebSiteBindingModel>();
-                foreach (var binding in bindings)
+                foreach (var binding in webSite.Bindings)
                 {
                     var info = new WebSiteBindingModel();
                     info.BindingInformation = binding.BindingInformation;
